@@ -1,0 +1,129 @@
+using System;
+using AddressableUtils;
+using AddressableUtils.Preset;
+using AsyncOperationLoader;
+using UnityEngine;
+
+/// <summary>
+/// Loads one address through AddressableManager and shares the handle across repeated Load calls.
+/// </summary>
+public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAsset> where TAsset : UnityEngine.Object
+{
+    public static PrimitiveAddressableAssetLoader<TAsset> Instantiate(string filePath,bool errorOnNotFound = true)
+    {
+        return new PrimitiveAddressableAssetLoader<TAsset>(filePath,errorOnNotFound);
+    }
+
+    protected PrimitiveAddressableAssetLoader(string filePath,bool errorOnNotFound) : base(filePath,errorOnNotFound)
+    {
+    }
+    
+    private IAddressableAssetHandle handler;
+    private int referenceCount = 0;
+
+    public override void Load(Action<IAssetLoader<TAsset>> onSuccess, Action<Exception> onFailed)
+    {
+        // Runs for fresh completions and for replays on an already finished handle, so it must not
+        // assume first use.
+        void SuccessFunction(IAddressableAssetHandle operation)
+        {
+            var success = operation.Status == AsyncOperationStatus.Succeeded;
+            if (success)
+            {
+                var t = operation.Result;
+                // A result of the wrong type is treated like a missing asset and falls through to
+                // the failure path.
+                if (t is TAsset)
+                {
+                    AsyncOperationLoaderDebug.Log("Success to load resource. type: " + typeof(TAsset).Name + " address: " + FilePath);
+                    asset = operation.Result as TAsset;
+                    onSuccess?.Invoke(this);
+                    return;
+                }
+            }
+
+            // With ErrorOnNotFound false, a failure only logs and onFailed is never invoked.
+            if (ErrorOnNotFound)
+            {
+                onFailed?.Invoke(new Exception("Failed to load resource. error: " + operation.OperationException));
+            }
+            else
+            {
+                AsyncOperationLoaderDebug.Log("Failed to load resource. Cannot find path. path: " + FilePath);
+            }
+        }
+
+        // A finished handle is replayed synchronously, so onSuccess can run before Load returns.
+        if (IsCompleted())
+        {
+            SuccessFunction(handler);
+            return;
+        }
+
+        // A load already in flight returns without subscribing these callbacks, so the second
+        // caller's callbacks never run.
+        if (IsValid())
+        {
+            return;
+        }
+
+        void InitializeComplete()
+        {
+            // The address is lower-cased before lookup.
+            var filePath = FilePath.ToLower();
+            // Component types are loaded as UnityEngine.Object and then checked with the TAsset
+            // type test in SuccessFunction.
+            if (typeof(Component).IsAssignableFrom(typeof(TAsset)))
+            {
+                handler = AddressableManager.LoadAssetAsync<UnityEngine.Object>(filePath).ToTypeless();
+            }
+            else
+            {
+                handler = AddressableManager.LoadAssetAsync<TAsset>(filePath).ToTypeless();
+            }
+                    
+            handler.Completed += SuccessFunction;
+        }
+        
+        // Loading waits for AddressableManager initialization when it has not finished yet.
+        if(AddressableManager.Initialized)
+        {
+            InitializeComplete();
+        }
+        else
+        {
+            AddressableManager.InitializeAsync(InitializeComplete);
+        }
+    }
+
+    private bool IsValid()
+    {
+        return handler != null && handler.IsValid();
+    }
+
+    private bool IsCompleted()
+    {
+        return handler != null && handler.IsValid() && handler.IsDone;
+    }
+
+    public override bool running => IsValid() && handler.IsDone is false;
+
+    public override float progress => IsValid() is false ? 0 : handler.PercentComplete;
+
+    public override void Unload()
+    {
+        if (IsValid())
+        {
+            referenceCount -= 1;
+            // The handle is released only when the count reaches zero or below; nothing shown
+            // increments it, so the first Unload releases.
+            if (referenceCount <= 0)
+            {
+                asset = default(TAsset);
+                AddressableManager.Release(handler);
+                AsyncOperationLoaderDebug.Log("Success to unload resource. type: " + typeof(TAsset).Name + " address: " + FilePath);
+            }
+        }
+    }
+    
+}
