@@ -3,6 +3,7 @@ using AddressableUtils;
 using AddressableUtils.Preset;
 using AsyncOperationLoader;
 using UnityEngine;
+using UnityEngine.ResourceManagement.AsyncOperations;
 
 /// <summary>
 /// Loads one address through AddressableManager and shares the handle across repeated Load calls.
@@ -30,13 +31,13 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
             var success = operation.Status == AsyncOperationStatus.Succeeded;
             if (success)
             {
-                var t = operation.Result;
+                var t = operation.Asset;
                 // A result of the wrong type is treated like a missing asset and falls through to
                 // the failure path.
                 if (t is TAsset)
                 {
                     AsyncOperationLoaderDebug.Log("Success to load resource. type: " + typeof(TAsset).Name + " address: " + FilePath);
-                    asset = operation.Result as TAsset;
+                    asset = operation.Asset as TAsset;
                     onSuccess?.Invoke(this);
                     return;
                 }

@@ -1,11 +1,11 @@
 using AsyncOperationLoader;
-using FlatBuffers;
+using Google.FlatBuffers;
 using MasterConverter;
 using System;
 using AddressableUtils;
 using AddressableUtils.Preset;
 
-public abstract class MasterAssetLoader : SelectableAssetLoader<MasterAssetLoader>, IAssetLoader<IMasterContainer>
+public abstract class MasterAssetLoader : SelectableAssetLoader<MasterAssetLoader>, IAssetLoader<IMasterContainer>, IRefCountable
 {
     public abstract IMasterContainer Container { get; }
 

@@ -10,6 +10,13 @@ using System.Collections.Generic;
 /// </summary>
 public static class MasterAssetLoaderUtility
 {
+	// MasterAssetLoader<T> is both IAssetLoader<T> and IAssetLoader<IMasterContainer>, so the
+	// calls below name T through this method.
+	static SynchronizingObject ToSynchronizingObject<T>(this MasterAssetLoader<T> loader, Action<Exception> onFailed) where T : class, IMasterContainer<T>, new()
+	{
+		return AssetLoaderUtility.ToSynchronizingObject<T>(loader, onFailed);
+	}
+
 	/// <summary>
 	/// Loads one master set as a coroutine step. It yields null each frame while loading and then
 	/// yields the loader once as its final element, so the caller must step to the end to get it.

@@ -24,4 +24,11 @@ namespace AsyncOperationLoader
     {
         bool running { get; }
     }
+
+    public interface IRefCountable
+    {
+        int ReferenceCount { get; set; }
+        void Increment();
+        void Decrement();
+    }
 }
