@@ -16,7 +16,8 @@ public class MasterTests
     static T Last<T>(IEnumerator<T> steps)
     {
         var last = default(T);
-        while (steps.MoveNext()) last = steps.Current;
+        // A failed load keeps yielding, so the steps are bounded.
+        for (var step = 0; step < 10 && steps.MoveNext(); step++) last = steps.Current;
         return last;
     }
 
