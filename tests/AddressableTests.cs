@@ -9,6 +9,7 @@ using AddressableUtils;
 using AddressableUtils.Preset;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.AddressableAssets.ResourceLocators;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.ResourceManagement.ResourceLocations;
 using UnityEngine.ResourceManagement.ResourceProviders;
@@ -106,6 +107,37 @@ public class AddressableTests
         Addressables.ResourceManager.ResourceProviders.Remove(provider);
         Assert.Equal(new[] { "kept" }, calls);
         Assert.True(handle.IsDone);
+    }
+
+    class PendingLocator : IResourceLocator
+    {
+        public bool Locate(object key, Type type, out IList<IResourceLocation> locations)
+        {
+            locations = new[] { new ResourceLocationBase("texts/pending", "pending", "pending", typeof(TextAsset)) };
+            return "texts/pending".Equals(key);
+        }
+    }
+
+    [Fact]
+    public void EachLoadWhileLoadingCallsBackOnce()
+    {
+        var provider = new PendingProvider();
+        var locator = new PendingLocator();
+        Addressables.ResourceManager.ResourceProviders.Add(provider);
+        Addressables.AddResourceLocator(locator);
+        var loader = PrimitiveAssetLoader<TextAsset>.Instantiate("Texts/Pending");
+        var calls = new List<string>();
+        loader.Load(_ => calls.Add("first"), failures.Add);
+        loader.Load(_ => calls.Add("second"), failures.Add);
+        Assert.True(loader.running);
+        Assert.Empty(calls);
+
+        provider.Source.SetResult(new TextAsset(new byte[0]));
+        Addressables.RemoveResourceLocator(locator);
+        Addressables.ResourceManager.ResourceProviders.Remove(provider);
+        Assert.Equal(new[] { "first", "second" }, calls);
+        Assert.Empty(failures);
+        loader.Unload();
     }
 
     [Fact]

@@ -51,13 +51,13 @@ public class MasterTests
     {
         var missing = MasterAssetLoader<MissingContainer>.Instantiate();
         missing.Load((IAssetLoader<MissingContainer> _) => throw new Exception("loaded"), failures.Add);
-        Assert.NotEmpty(failures);
+        Assert.Contains("Failed to load master async", Assert.Single(failures).Message);
         Assert.Null(missing.asset);
 
         failures.Clear();
         var broken = MasterAssetLoader<BrokenContainer>.Instantiate();
         broken.Load((IAssetLoader<BrokenContainer> _) => throw new Exception("loaded"), failures.Add);
-        Assert.NotEmpty(failures);
+        Assert.Contains("Failed to load master async", Assert.Single(failures).Message);
         Assert.Null(broken.asset);
     }
 

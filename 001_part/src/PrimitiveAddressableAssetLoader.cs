@@ -61,10 +61,10 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
             return;
         }
 
-        // A load already in flight returns without subscribing these callbacks, so the second
-        // caller's callbacks never run.
+        // A load already in flight subscribes these callbacks to the shared handle.
         if (IsValid())
         {
+            handler.Completed += SuccessFunction;
             return;
         }
 

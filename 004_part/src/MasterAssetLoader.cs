@@ -85,7 +85,7 @@ public class MasterAddressableAssetLoader<T> : MasterAssetLoader<T> where T : cl
                 }
                 catch(Exception e)
                 {
-                    onFailed?.Invoke(e);
+                    DIMasterDebug.LogException(e);
                     return;
                 }
                 finally
@@ -130,7 +130,7 @@ public class MasterAddressableAssetLoader<T> : MasterAssetLoader<T> where T : cl
                 }
                 catch (Exception e)
                 {
-                    onFailed?.Invoke(e);
+                    DIMasterDebug.LogException(e);
                     return;
                 }
                 finally
