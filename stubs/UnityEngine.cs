@@ -20,6 +20,20 @@ namespace UnityEngine
     {
     }
 
+    public class GameObject : Object
+    {
+        readonly List<Component> components = new List<Component>();
+
+        public T AddComponent<T>() where T : Component, new()
+        {
+            var component = new T();
+            components.Add(component);
+            return component;
+        }
+
+        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
+    }
+
     public class ScriptableObject : Object
     {
     }

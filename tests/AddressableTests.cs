@@ -221,9 +221,28 @@ public class AddressableTests
         Assert.Equal(2, loaded);
 
         loader.Unload();
+        Assert.Equal("Bundle text", loader.asset.text);
+        loader.Unload();
         Assert.Null(loader.asset);
         Assert.Equal(0, loader.progress);
+
+        var provider = new PendingProvider();
+        var locator = new PendingLocator();
+        var prefab = new GameObject();
+        var marker = prefab.AddComponent<Marker>();
+        provider.Source.SetResult(prefab);
+        Addressables.ResourceManager.ResourceProviders.Add(provider);
+        Addressables.AddResourceLocator(locator);
+        var componentLoader = PrimitiveAssetLoader<Marker>.Instantiate("texts/pending");
+        componentLoader.Load(_ => { }, failures.Add);
+        Addressables.RemoveResourceLocator(locator);
+        Addressables.ResourceManager.ResourceProviders.Remove(provider);
+        Assert.Same(marker, componentLoader.asset);
         Assert.Empty(failures);
+    }
+
+    class Marker : Component
+    {
     }
 
     [Fact]

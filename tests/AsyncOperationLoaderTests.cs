@@ -74,7 +74,7 @@ public class ResourceLoaderTests
         loader.Load(_ => throw new Exception("loaded"), failures.Add);
         Assert.Single(failures);
         Assert.Null(loader.asset);
-        Assert.True(loader.running);
+        Assert.False(loader.running);
     }
 
     [Fact]
@@ -118,5 +118,11 @@ public class ResourceLoaderTests
         source.Cancel();
         Assert.Null(other.asset);
         Assert.NotNull(loader.asset);
+
+        var awaiter = PrimitiveResourceAssetLoader<TextAsset>.Instantiate("texts/none").GetAwaiter();
+        var resumed = false;
+        awaiter.OnCompleted(() => resumed = true);
+        Assert.True(resumed);
+        Assert.Contains("texts/none", Assert.Throws<Exception>(() => awaiter.GetResult()).Message);
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -41,6 +42,11 @@ public class CryptographTests
         File.WriteAllText(file, "async content");
         await EncryptFileAsync(file, new byte[] { 3 }, CancellationToken.None);
         Assert.Equal("async content", Encoding.UTF8.GetString(Decrypt(File.ReadAllBytes(file), new byte[] { 3 })));
+
+        File.WriteAllText(file, "kept content");
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => EncryptFileAsync(file, new byte[] { 3 }, new CancellationToken(true)));
+        Assert.Equal("kept content", File.ReadAllText(file));
+        Assert.Single(Directory.GetFiles(Path.GetDirectoryName(file), Path.GetFileName(file) + "*"));
         File.Delete(file);
     }
 }

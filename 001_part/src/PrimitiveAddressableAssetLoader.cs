@@ -24,6 +24,9 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
 
     public override void Load(Action<IAssetLoader<TAsset>> onSuccess, Action<Exception> onFailed)
     {
+        // Each Load is one reference, which one Unload gives back.
+        referenceCount += 1;
+
         // Runs for fresh completions and for replays on an already finished handle, so it must not
         // assume first use.
         void SuccessFunction(IAddressableAssetHandle operation)
@@ -32,12 +35,17 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
             if (success)
             {
                 var t = operation.Asset;
+                // A Component type is taken from the loaded GameObject.
+                if (t is GameObject gameObject && t is not TAsset)
+                {
+                    t = gameObject.GetComponent<TAsset>();
+                }
                 // A result of the wrong type is treated like a missing asset and falls through to
                 // the failure path.
                 if (t is TAsset)
                 {
                     AsyncOperationLoaderDebug.Log("Success to load resource. type: " + typeof(TAsset).Name + " address: " + FilePath);
-                    asset = operation.Asset as TAsset;
+                    asset = t as TAsset;
                     onSuccess?.Invoke(this);
                     return;
                 }
@@ -72,8 +80,8 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
         {
             // The address is lower-cased before lookup.
             var filePath = FilePath.ToLower();
-            // Component types are loaded as UnityEngine.Object and then checked with the TAsset
-            // type test in SuccessFunction.
+            // Component types are loaded as UnityEngine.Object, and SuccessFunction takes the
+            // component from the loaded GameObject.
             if (typeof(Component).IsAssignableFrom(typeof(TAsset)))
             {
                 handler = AddressableManager.LoadAssetAsync<UnityEngine.Object>(filePath).ToTypeless();
@@ -116,8 +124,8 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
         if (IsValid())
         {
             referenceCount -= 1;
-            // The handle is released only when the count reaches zero or below; nothing shown
-            // increments it, so the first Unload releases.
+            // The handle is released only when the count reaches zero or below, so each Load
+            // needs its own Unload.
             if (referenceCount <= 0)
             {
                 asset = default(TAsset);

@@ -24,19 +24,21 @@ public class PrimitiveResourceAssetLoader<TAsset> : PrimitiveAssetLoader<TAsset>
         request = Resources.LoadAsync<TAsset>(FilePath);
         request.completed += (operation) =>
         {
-            // A null asset or a different type counts as failure.
-            var success = request?.asset is TAsset;
+            // A null asset or a different type counts as failure. The request is read from this
+            // completion's operation, because a later Load replaces the field.
+            var loaded = (operation as ResourceRequest)?.asset;
+            var success = loaded is TAsset;
             if (success)
             {
                 AsyncOperationLoaderDebug.Log("Success to load resource. type: " + typeof(TAsset).Name + " path: " + FilePath);
-                asset = (TAsset)request.asset;
+                asset = (TAsset)loaded;
                 onSuccess?.Invoke(this);
-                // Clearing request is what makes running report false; on failure request is kept,
-                // so running stays true.
+                // Clearing request is what makes running report false.
                 request = null;
             }
             else
             {
+                request = null;
                 onFailed?.Invoke(new Exception("Failed to load async resource. path: " + FilePath));
             }
 

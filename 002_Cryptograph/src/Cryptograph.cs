@@ -111,11 +111,20 @@ namespace Cryptograph
                 //暗号化
                 bytes = Encrypt(sourceMemoryStream.ToArray(), password);
             }
-            //コピー先ファイルストリーム
-            using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
+            //コピー先は同じフォルダの一時ファイル、書き終えてから元のファイルと置き換える
+            string temporaryPath = filePath + "." + Path.GetRandomFileName();
+            try
             {
-                //バイト配列を書き込む
-                fileStream.Write(bytes, 0, bytes.Length);
+                using (FileStream fileStream = new FileStream(temporaryPath, FileMode.CreateNew))
+                {
+                    //バイト配列を書き込む
+                    fileStream.Write(bytes, 0, bytes.Length);
+                }
+                File.Replace(temporaryPath, filePath, null);
+            }
+            finally
+            {
+                File.Delete(temporaryPath);
             }
         }
 
@@ -126,7 +135,7 @@ namespace Cryptograph
         /// ファイルが消えることはないが、
         /// 暗号化前のデータがそのまま保存される危険性があるので、
         /// 暗号化出来たことが確認できた場合のみ、暗号化ファイルを開く
-        /// つまりファイルオープン中に障害が出た場合の処理は想定していないということです
+        /// 一時ファイルに書き終えてから置き換えるので、キャンセルや書き込みの障害でも元のファイルは残ります
         /// </summary>
         /// <param name="filePath">暗号化するファイルパス</param>
         /// <param name="password">パスワード</param>
@@ -144,11 +153,20 @@ namespace Cryptograph
                 //暗号化
                 bytes = Encrypt(sourceMemoryStream.ToArray(), password);
             }
-            //コピー先ファイルストリーム
-            using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
+            //コピー先は同じフォルダの一時ファイル、書き終えてから元のファイルと置き換える
+            string temporaryPath = filePath + "." + Path.GetRandomFileName();
+            try
             {
-                //バイト配列を書き込む
-                await fileStream.WriteAsync(bytes, 0, bytes.Length, ct);
+                using (FileStream fileStream = new FileStream(temporaryPath, FileMode.CreateNew))
+                {
+                    //バイト配列を書き込む
+                    await fileStream.WriteAsync(bytes, 0, bytes.Length, ct);
+                }
+                File.Replace(temporaryPath, filePath, null);
+            }
+            finally
+            {
+                File.Delete(temporaryPath);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace AsyncOperationLoader
@@ -9,6 +10,7 @@ namespace AsyncOperationLoader
     {
         readonly IAssetLoader<T> m_assetLoader;
         readonly CancellationToken m_ct;
+        readonly StrongBox<Exception> m_exception;
 
         /// <summary>
         /// Registers an unload on the token, so cancelling the token unloads the loader even when
@@ -18,6 +20,7 @@ namespace AsyncOperationLoader
         {
             m_assetLoader = assetLoader;
             m_ct = ct;
+            m_exception = new StrongBox<Exception>();
             m_ct.Register(() => assetLoader.Unload());
         }
 
@@ -32,7 +35,10 @@ namespace AsyncOperationLoader
         /// </summary>
         public bool IsCompleted => !EqualityComparer<T>.Default.Equals(m_assetLoader.asset, default) || m_ct.IsCancellationRequested;
 
-        public T GetResult() => m_assetLoader.asset;
+        /// <summary>
+        /// Throws the exception of a failed load, so the awaiting code gets it.
+        /// </summary>
+        public T GetResult() => m_exception.Value == null ? m_assetLoader.asset : throw m_exception.Value;
 
         void IAwaiter.GetResult() => GetResult();
 
@@ -43,13 +49,21 @@ namespace AsyncOperationLoader
         public void OnCompleted(Action continuation)
         {
             var ct = m_ct;
+            var exception = m_exception;
             m_assetLoader.Load(_ =>
             {
                 if (!ct.IsCancellationRequested)
                 {
                     continuation();
                 }
-            }, e => throw e);
+            }, e =>
+            {
+                exception.Value = e;
+                if (!ct.IsCancellationRequested)
+                {
+                    continuation();
+                }
+            });
         }
 
         public void UnsafeOnCompleted(Action continuation) => OnCompleted(continuation);

@@ -72,18 +72,21 @@ namespace AddressableUtils.Preset {
 
         private async Task<ContentCatalogData> DownloadContentCatalogDataAsync(IResourceLocation location, string assetHash) {
             var assetStorageHandle = Addressables.LoadAssetAsync<IAssetBundleResource>(location);
-            await assetStorageHandle.Task;
-            var assetStorage = assetStorageHandle.Result.GetAssetBundle();
-            var catalog = JsonUtility.FromJson<ContentCatalogData>(
-                Encoding.UTF8.GetString(Cryptograph.Cryptograph.Decrypt(
-                    assetStorage.LoadAsset<TextAsset>("catalog.bytes").bytes,
-                    Encoding.UTF8.GetBytes(new string(assetHash.Reverse().ToArray())))
-                )
-            );
-            // The bundle is released once the text has been parsed into a catalogue object,
-            // because the catalogue no longer needs it.
-            Addressables.Release(assetStorageHandle);
-            return catalog;
+            try {
+                await assetStorageHandle.Task;
+                var assetStorage = assetStorageHandle.Result.GetAssetBundle();
+                var catalog = JsonUtility.FromJson<ContentCatalogData>(
+                    Encoding.UTF8.GetString(Cryptograph.Cryptograph.Decrypt(
+                        assetStorage.LoadAsset<TextAsset>("catalog.bytes").bytes,
+                        Encoding.UTF8.GetBytes(new string(assetHash.Reverse().ToArray())))
+                    )
+                );
+                return catalog;
+            } finally {
+                // The bundle is released once the text has been parsed into a catalogue object,
+                // because the catalogue no longer needs it, and also when loading or parsing fails.
+                Addressables.Release(assetStorageHandle);
+            }
         }
 
         private IResourceLocation GetLocalContentCatalogLocation() {
