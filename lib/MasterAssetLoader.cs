@@ -74,10 +74,10 @@ public class MasterAddressableAssetLoader<T> : MasterAssetLoader<T> where T : cl
                 try
                 {
                     var key = new byte[] { 0 /* key placeholder */ };
-                    var unitByte = Cryptograph.Cryptograph.Decrypt(asset.bytes, key);
+                    var decryptedBytes = Cryptograph.Cryptograph.Decrypt(asset.bytes, key);
                     key.AsSpan().Fill(0);
 
-                    ByteBuffer byteBuffer = new(unitByte);
+                    ByteBuffer byteBuffer = new(decryptedBytes);
                     IMasterContainer<T> bundleContainer = new T();
                     m_asset = bundleContainer.GetRoot(byteBuffer);
 
@@ -119,10 +119,10 @@ public class MasterAddressableAssetLoader<T> : MasterAssetLoader<T> where T : cl
                 try
                 {
                     var key = new byte[] { 0 /* key placeholder */ };
-                    var unitByte = Cryptograph.Cryptograph.Decrypt(asset.bytes, key);
+                    var decryptedBytes = Cryptograph.Cryptograph.Decrypt(asset.bytes, key);
                     key.AsSpan().Fill(0);
 
-                    ByteBuffer byteBuffer = new(unitByte);
+                    ByteBuffer byteBuffer = new(decryptedBytes);
                     IMasterContainer<T> bundleContainer = new T();
                     m_asset = bundleContainer.GetRoot(byteBuffer);
 

@@ -19,7 +19,7 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
     {
     }
     
-    private IAddressableAssetHandle handler;
+    private IAddressableAssetHandle handle;
     private int referenceCount = 0;
 
     public override void Load(Action<IAssetLoader<TAsset>> onSuccess, Action<Exception> onFailed)
@@ -29,23 +29,23 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
 
         // Runs for fresh completions and for replays on an already finished handle, so it must not
         // assume first use.
-        void SuccessFunction(IAddressableAssetHandle operation)
+        void LoadComplete(IAddressableAssetHandle operation)
         {
             var success = operation.Status == AsyncOperationStatus.Succeeded;
             if (success)
             {
-                var t = operation.Asset;
+                var loaded = operation.Asset;
                 // A Component type is taken from the loaded GameObject.
-                if (t is GameObject gameObject && t is not TAsset)
+                if (loaded is GameObject gameObject && loaded is not TAsset)
                 {
-                    t = gameObject.GetComponent<TAsset>();
+                    loaded = gameObject.GetComponent<TAsset>();
                 }
                 // A result of the wrong type is treated like a missing asset and falls through to
                 // the failure path.
-                if (t is TAsset)
+                if (loaded is TAsset loadedAsset)
                 {
                     AsyncOperationLoaderDebug.Log("Success to load resource. type: " + typeof(TAsset).Name + " address: " + FilePath);
-                    asset = t as TAsset;
+                    asset = loadedAsset;
                     onSuccess?.Invoke(this);
                     return;
                 }
@@ -65,14 +65,14 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
         // A finished handle is replayed synchronously, so onSuccess can run before Load returns.
         if (IsCompleted())
         {
-            SuccessFunction(handler);
+            LoadComplete(handle);
             return;
         }
 
         // A load already in flight subscribes these callbacks to the shared handle.
         if (IsValid())
         {
-            handler.Completed += SuccessFunction;
+            handle.Completed += LoadComplete;
             return;
         }
 
@@ -80,18 +80,18 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
         {
             // The address is lower-cased before lookup.
             var filePath = FilePath.ToLower();
-            // Component types are loaded as UnityEngine.Object, and SuccessFunction takes the
+            // Component types are loaded as UnityEngine.Object, and LoadComplete takes the
             // component from the loaded GameObject.
             if (typeof(Component).IsAssignableFrom(typeof(TAsset)))
             {
-                handler = AddressableManager.LoadAssetAsync<UnityEngine.Object>(filePath).ToTypeless();
+                handle = AddressableManager.LoadAssetAsync<UnityEngine.Object>(filePath).ToTypeless();
             }
             else
             {
-                handler = AddressableManager.LoadAssetAsync<TAsset>(filePath).ToTypeless();
+                handle = AddressableManager.LoadAssetAsync<TAsset>(filePath).ToTypeless();
             }
                     
-            handler.Completed += SuccessFunction;
+            handle.Completed += LoadComplete;
         }
         
         // Loading waits for AddressableManager initialization when it has not finished yet.
@@ -107,17 +107,17 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
 
     private bool IsValid()
     {
-        return handler != null && handler.IsValid();
+        return handle != null && handle.IsValid();
     }
 
     private bool IsCompleted()
     {
-        return handler != null && handler.IsValid() && handler.IsDone;
+        return handle != null && handle.IsValid() && handle.IsDone;
     }
 
-    public override bool running => IsValid() && handler.IsDone is false;
+    public override bool running => IsValid() && handle.IsDone is false;
 
-    public override float progress => IsValid() is false ? 0 : handler.PercentComplete;
+    public override float progress => IsValid() is false ? 0 : handle.PercentComplete;
 
     public override void Unload()
     {
@@ -129,7 +129,7 @@ public class PrimitiveAddressableAssetLoader<TAsset> : PrimitiveAssetLoader<TAss
             if (referenceCount <= 0)
             {
                 asset = default(TAsset);
-                AddressableManager.Release(handler);
+                AddressableManager.Release(handle);
                 AsyncOperationLoaderDebug.Log("Success to unload resource. type: " + typeof(TAsset).Name + " address: " + FilePath);
             }
         }

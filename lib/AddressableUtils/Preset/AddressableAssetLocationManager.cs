@@ -20,7 +20,7 @@ namespace AddressableUtils.Preset {
     public class AddressableAssetLocationManager {
 
         private const string LOCAL_CONTENT_CATALOG_LOCATION_NAME = "local_catalog";
-        private const string REMOTE_CNTENT_CATALOG_LOCATION_NAME = "remote_catalog";
+        private const string REMOTE_CONTENT_CATALOG_LOCATION_NAME = "remote_catalog";
         private readonly BuildInfo buildInfo;
         private ContentCatalogData localCatalog = null;
         private IResourceLocator activeResourceLocator = null;
@@ -108,7 +108,7 @@ namespace AddressableUtils.Preset {
             string resolvedInternalId = Addressables.ResolveInternalId($"/{assetHash}/{buildInfo.AssetVerson}.bundle");
             string providerIdFullName = typeof(AssetBundleProvider).FullName;
             Type dataType = typeof(IAssetBundleResource);
-            IResourceLocation location = new ResourceLocationBase(REMOTE_CNTENT_CATALOG_LOCATION_NAME, resolvedInternalId, providerIdFullName, dataType) {
+            IResourceLocation location = new ResourceLocationBase(REMOTE_CONTENT_CATALOG_LOCATION_NAME, resolvedInternalId, providerIdFullName, dataType) {
                 Data = new AssetBundleRequestOptions {
                     BundleName = buildInfo.AssetHash + "_" + Path.GetFileName(resolvedInternalId),
                     Hash = assetHash
