@@ -24,7 +24,7 @@ public abstract class MasterAssetLoader<T> : MasterAssetLoader, IAssetLoader<T> 
 {
     public abstract void Load(Action<IAssetLoader<T>> onSuccess, Action<Exception> onFailed);
     
-    public override IMasterContainer Container => (IMasterContainer)asset;
+    public override IMasterContainer Container => asset;
 
     public abstract T asset { get; }
 

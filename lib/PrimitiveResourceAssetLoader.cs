@@ -56,7 +56,7 @@ public class PrimitiveResourceAssetLoader<TAsset> : PrimitiveAssetLoader<TAsset>
     {
         AsyncOperationLoaderDebug.Log("Success to unload resource. type: " + typeof(TAsset).Name + " path: " + FilePath);
         request = null;
-        asset = (TAsset)default;
+        asset = default;
         Destroy();
     }
 }

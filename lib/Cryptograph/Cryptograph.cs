@@ -188,7 +188,7 @@ namespace Cryptograph
             using (Rfc2898DeriveBytes derivable = new Rfc2898DeriveBytes(password, salt, 10))
             {
                 aes.KeySize = 256;
-                aes.BlockSize = 64 * 2;
+                aes.BlockSize = 128;
                 aes.Key = derivable.GetBytes(aes.KeySize / 8);
                 aes.IV = derivable.GetBytes(aes.BlockSize / 8);
                 using (ICryptoTransform encrypter = aes.CreateEncryptor())
@@ -251,9 +251,7 @@ namespace Cryptograph
             sha2.Dispose();
             byte[] target = DecryptInternal(data, sha2hash);
             byte[] result = new byte[target.Length - 16];
-            var tmp = target.AsSpan();
-            var resultSpan = tmp.Slice(16);
-            resultSpan.CopyTo(result);
+            target.AsSpan(16).CopyTo(result);
 
             return result;
         }
@@ -287,7 +285,7 @@ namespace Cryptograph
             using (Rfc2898DeriveBytes derivable = new Rfc2898DeriveBytes(password, salt, 10))
             {
                 aes.KeySize = 256;
-                aes.BlockSize = 64 * 2;
+                aes.BlockSize = 128;
                 aes.Key = derivable.GetBytes(aes.KeySize / 8);
                 aes.IV = derivable.GetBytes(aes.BlockSize / 8);
                 using (ICryptoTransform decrypter = aes.CreateDecryptor())
